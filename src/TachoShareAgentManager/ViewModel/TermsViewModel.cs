@@ -1,0 +1,68 @@
+using System;
+using System.Windows.Input;
+using System.Windows.Media;
+using TachoShareAgentManager.Infrastructure;
+using TachoShareAgentManager.Resources;
+using TachoShareAgentManager.ViewModel.OperationsViewModel;
+
+namespace TachoShareAgentManager.ViewModel
+{
+    /// <summary>
+    /// Holds the terms text and raises TermsClose when the close command runs so the owner can hide
+    /// the window.
+    /// </summary>
+    public class TermsViewModel : ViewModelBase
+    {
+        private string termsAndConditions;
+        private ImageSource _icon = null;
+
+        public ICommand CloseTermsCommand { get; set; }
+        public TermsViewModel()
+        {
+            TermsAndConditions = RichTextResources.TermsAndConditions;
+            CloseTermsCommand = new CommandBase(param => this.OnTermsClose(this, new EventArgs()));
+        }
+
+        /// <summary>
+        /// Reloads the text from resources, for example after a language change; the setter raises
+        /// no change notice, so bound views update only on rebind.
+        /// </summary>
+        public void Refresh()
+        {
+            TermsAndConditions = RichTextResources.TermsAndConditions;
+        }
+        public string TermsAndConditions
+        {
+            get { return this.termsAndConditions; }
+            set { this.termsAndConditions = value; }
+        }
+
+        public event EventHandler TermsClose;
+
+        /// <summary>
+        /// Raised with this instance as sender whatever sender is passed; nothing happens when no
+        /// handler is attached.
+        /// </summary>
+        protected virtual void OnTermsClose(object sender, EventArgs args)
+        {
+            if (TermsClose != null)
+            {
+                TermsClose(this, args);
+            }
+        }
+
+        public ImageSource Icon
+        {
+            get
+            {
+                return _icon;
+            }
+
+            set
+            {
+                _icon = value;
+                OnPropertyChanged("Icon");
+            }
+        }
+    }
+}
