@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Common.Logging;
 using Newtonsoft.Json;
 using System.Net.Mime;
-using DDD.TachoNet.Common;
 using TachoShareLibrary;
 
 

@@ -47,7 +47,7 @@ namespace TachoShareAgent
             this.appVersionService = new AppVersionService(restClient);
 
             this.syncTimer = new Timer { Enabled = false };
-            this.agentStatus = AgentStatus.STOPPED;
+            this.agentStatus = AgentStatus.Idle;
         }
 
         public TachoShareAgent(ILog logger,
@@ -67,7 +67,7 @@ namespace TachoShareAgent
             this.agentCallback = agentCallback;
 
             this.syncTimer = new Timer { Enabled = false };
-            this.agentStatus = AgentStatus.STOPPED;
+            this.agentStatus = AgentStatus.Idle;
         }
 
         public AgentStatus AgentStatus
@@ -158,7 +158,7 @@ namespace TachoShareAgent
 
         public async Task StartSync()
         {
-            if (agentStatus != AgentStatus.STOPPED)
+            if (agentStatus != AgentStatus.Idle)
             {
                 logger.InfoFormat("No sync started as agent in status {0}", this.agentStatus);
                 return;
@@ -176,7 +176,7 @@ namespace TachoShareAgent
             }
             RecoverTokensFromDb();
             this.syncTimer.Enabled = false;
-            agentStatus = AgentStatus.RUNNING;
+            agentStatus = AgentStatus.Running;
             NotifyStatus();
             VehicleService vehicleService = new VehicleService(restClient, repositoriesFactory.GetVehicleRepository(), fileService);
             DriverService driverService = new DriverService(restClient, repositoriesFactory.GetDriverRepository(), fileService);
@@ -187,7 +187,7 @@ namespace TachoShareAgent
             await driverService.GetDriversData(this.cancelToken).ContinueWith(t => { AfterSync(t, "drivers"); });
             UpdateLastSyncDate();
             ScheduleNewSync();
-            agentStatus = AgentStatus.STOPPED;
+            agentStatus = AgentStatus.Idle;
             NotifyStatus();
             this.syncSemaphore?.Release();
 
@@ -319,10 +319,10 @@ namespace TachoShareAgent
         private IFileService CreateFileService()
         {
             ISettingRepository settingRepository = this.repositoriesFactory.GetSettingRepository();
-            var fileFormatSettings = settingRepository.GetSetting(SettingsEnum.FILE_FORMAT_TYPE);
-            bool vehicleSerialNumberEnabled = bool.Parse(settingRepository.GetSetting(SettingsEnum.VEHICLE_SERIAL_NUMBER_ENABLED).value);
-            bool driverNumber = bool.Parse(settingRepository.GetSetting(SettingsEnum.DRIVER_NUMBER_ENABLED).value);
-            var exportPathSettings = settingRepository.GetSetting(SettingsEnum.EXPORT_PATH);
+            var fileFormatSettings = settingRepository.GetSetting(SettingsEnum.file_type);
+            bool vehicleSerialNumberEnabled = bool.Parse(settingRepository.GetSetting(SettingsEnum.unzip_driver_files).value);
+            bool driverNumber = bool.Parse(settingRepository.GetSetting(SettingsEnum.vehicles_and_drivers_in_the_same_folder).value);
+            var exportPathSettings = settingRepository.GetSetting(SettingsEnum.shared_folder);
 
             if (fileFormatSettings == null || exportPathSettings == null)
             {
@@ -345,7 +345,7 @@ namespace TachoShareAgent
         private void UpdateLastSyncDate()
         {
             var settingRepository = repositoriesFactory.GetSettingRepository();
-            settingRepository.SetValue(SettingsEnum.LAST_ATTEMPTED_SYNCHRONIZATION_DATE, new DateUtils(SystemClock.Instance).GetCurrentLocalTimeInGeneralIsoFormat());
+            settingRepository.SetValue(SettingsEnum.LAST_ATTEMPTED_SYNCHRONIZATION_DATE, new Utils.DateUtils(SystemClock.Instance).GetCurrentLocalTimeInGeneralIsoFormat());
         }
 
         public AppVersion GetNextAppVersion(string currentAppVersion, bool ignoreAllConditions)
@@ -431,13 +431,13 @@ namespace TachoShareAgent
         private bool IsVersionIgnoredByUser(AppVersion nextAppVersion)
         {
             var settingRepository = repositoriesFactory.GetSettingRepository();
-            if (settingRepository.ExistSetting(SettingsEnum.IGNORED_VERSION))
+            if (settingRepository.ExistSetting(SettingsEnum.autoupdateLastVersionIgnored))
             {
-                bool isIgnoredByUser = settingRepository.GetSetting(SettingsEnum.IGNORED_VERSION).value.Equals(nextAppVersion.VersionNumberToString());
-                if (isIgnoredByUser && settingRepository.ExistSetting(SettingsEnum.REMIND_ME_LATER_DATE))
+                bool isIgnoredByUser = settingRepository.GetSetting(SettingsEnum.autoupdateLastVersionIgnored).value.Equals(nextAppVersion.VersionNumberToString());
+                if (isIgnoredByUser && settingRepository.ExistSetting(SettingsEnum.autoupdateIgnoreUpdateUntilDate))
                 {
-                    var remindDate = LocalDateTime.FromDateTime(DateTime.Parse(settingRepository.GetSetting(SettingsEnum.REMIND_ME_LATER_DATE).value));
-                    var currentDate = new DateUtils(SystemClock.Instance).GetCurrentLocalTime();
+                    var remindDate = LocalDateTime.FromDateTime(DateTime.Parse(settingRepository.GetSetting(SettingsEnum.autoupdateIgnoreUpdateUntilDate).value));
+                    var currentDate = new Utils.DateUtils(SystemClock.Instance).GetCurrentLocalTime();
                     return remindDate.CompareTo(currentDate) > 0;
                 }
                 return isIgnoredByUser;

@@ -63,7 +63,7 @@ namespace TachoShareAgent
             endpoint = AddQuery(endpoint, new Dictionary<string, string>() {
                 { "activityDate-from", ToStringOrEmpty(from, LOCALDATE_TO_STRING) },
                 { "activityDate-to", ToStringOrEmpty(to, LOCALDATE_TO_STRING) },
-                { "format", ToStringOrEmpty(format, (o) => FileFormatExtensions.ToString(o, Model.Type.VEHICLE)) }
+                { "format", ToStringOrEmpty(format, (o) => FileFormatExtensions.ToString(o, Model.Type.Vehicle)) }
             });
             this.logger.InfoFormat("Requesting vehicle files for '{0}': {1}", vin, endpoint.ToString());
 
@@ -116,7 +116,7 @@ namespace TachoShareAgent
                 { "countryCode", countryCodeHex },
                 { "downloadDate-from", ToStringOrEmpty(from, LOCALDATE_TO_STRING) },
                 { "downloadDate-to", ToStringOrEmpty(to, LOCALDATE_TO_STRING) },
-                { "format", ToStringOrEmpty(format, (o) => FileFormatExtensions.ToString(o, Model.Type.DRIVER)) }
+                { "format", ToStringOrEmpty(format, (o) => FileFormatExtensions.ToString(o, Model.Type.Driver)) }
             });
             this.logger.InfoFormat("Requesting driver files for '{0}[{1}]': {2}", cardNumber, countryCodeHex, endpoint.ToString());
 
@@ -135,7 +135,7 @@ namespace TachoShareAgent
             {
                 case HttpStatusCode.OK:
                     this.logger.Info("Status Code: OK");
-                    return await response.ParseJsonResponse<T>(settings);
+                    return await MediaTypeNamesExtra.ApplicationExtra.ParseJsonResponse<T>(response, settings);
 
                 case HttpStatusCode.NoContent:
                     this.logger.Info("Empty response received. Status Code: 204 No Content");

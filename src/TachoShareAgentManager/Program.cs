@@ -19,10 +19,9 @@ namespace TachoShareAgentManager
         private static void Main()
         {
             bool createdNew = false;
-            // The mutex name comes from the GUID of the Assembly object's runtime type, not from
-            // this application, so it is the same for every program using this approach on the
-            // framework.
-            string mutexName = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+            // The mutex name comes from the GUID of this program's own entry type, so only another
+            // instance of this program shares it.
+            string mutexName = typeof(Program).GUID.ToString();
 
             // Resource strings follow the thread's current culture, set before any dialog below is
             // shown.

@@ -82,19 +82,19 @@ namespace TachoShareAgentManager
             // An unmapped agent error keeps the previous Error value while OnError still fires.
             switch (agentError)
             {
-                case AgentError.SERVER_ERROR:
+                case AgentError.GENERAL_ERROR:
                     Error = TachoShareError.ServerError;
                     break;
 
-                case AgentError.FOLDER_CREATION_ERROR:
+                case AgentError.FILESYSTEM_ERROR:
                     Error = TachoShareError.FolderError;
                     break;
 
-                case AgentError.CREDENTIALS_ERROR:
+                case AgentError.SERVER_UNAUTHORIZED:
                     Error = TachoShareError.CredentialsError;
                     break;
 
-                case AgentError.SETTINGS_ERROR:
+                case AgentError.INVALID_SETTINGS:
                     Error = TachoShareError.SettingsError;
                     break;
             }

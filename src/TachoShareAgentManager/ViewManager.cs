@@ -40,7 +40,7 @@ namespace TachoShareAgentManager
         private NotifyIcon notifyIcon = null;
         private ITachoShareManager tachoshareManager;
         private String currentLanguageCode = LoginViewModel.DEFAULT_LANGUAGE.ItemLanguage.code;
-        private IRepositoriesFactory repositoriesFactory = new Repository.RepositoriesFactory();
+        private IRepositoriesFactory repositoriesFactory = new RepositoriesFactory();
         private AboutView aboutView;
         private AboutViewModel aboutViewModel;
         private TermsView termsView;
@@ -394,8 +394,8 @@ namespace TachoShareAgentManager
         private void ShowLoginView()
         {
             ISettingRepository settingRepositoriy = repositoriesFactory.GetSettingRepository();
-            Setting wfAccountEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.NORVOVIK_EMAIL);
-            Setting wfUserEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.NORVOVIK_ACCOUNT);
+            Setting wfAccountEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.PERSISTENT_ACCOUNT_NAME);
+            Setting wfUserEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.PERSISTENT_USERNAME);
             // Stored encrypted values override the current fields, and the fields are kept when
             // nothing is stored. Because of this, a reset that clears them still shows blanks.
             loginViewModel.wfAccount = wfAccountEncrypt != null ? wfAccountEncrypt.value : loginViewModel.wfAccount;
@@ -660,7 +660,7 @@ namespace TachoShareAgentManager
 
         private void openDownloadFolder_Click(object sender, EventArgs e)
         {            
-            Setting setting = repositoriesFactory.GetSettingRepository().GetSetting(SettingsEnum.LOCAL_DIRECTORY);
+            Setting setting = repositoriesFactory.GetSettingRepository().GetSetting(SettingsEnum.shared_folder);
             if (setting == null)
             {
                 processSettingError();
@@ -712,7 +712,7 @@ namespace TachoShareAgentManager
 
         private void RefreshSyncDate()
         {
-            Setting lastSyncDate = repositoriesFactory.GetSettingRepository().GetSetting(SettingsEnum.LAST_SYNC_DATE);
+            Setting lastSyncDate = repositoriesFactory.GetSettingRepository().GetSetting(SettingsEnum.LAST_ATTEMPTED_SYNCHRONIZATION_DATE);
             // The stored date is parsed as ISO local date-time, for example 2020-01-31T14:05:00.
             // Parse(...).Value throws if the stored text is not in that format.
             statusViewModel.LastSyncDate = lastSyncDate == null ? Strings.status_view_last_sync_pending : LocalDateTimePattern.ExtendedIso.Parse(lastSyncDate.value).Value.ToString();
@@ -723,8 +723,8 @@ namespace TachoShareAgentManager
             tachoshareManager.agentStatus = TachoShareStatus.Ready;
 
             ISettingRepository settingRepositoriy = repositoriesFactory.GetSettingRepository();
-            Setting wfAccountEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.NORVOVIK_EMAIL);
-            Setting wfUserEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.NORVOVIK_ACCOUNT);
+            Setting wfAccountEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.PERSISTENT_ACCOUNT_NAME);
+            Setting wfUserEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.PERSISTENT_USERNAME);
 
             // Stored credentials are preferred. When either value is missing, both come from the
             // login form fields instead.
@@ -781,13 +781,13 @@ namespace TachoShareAgentManager
         }
 
         private bool IsTokenStored() {
-            Setting token = repositoriesFactory.GetSettingRepository().GetSetting(SettingsEnum.REFRESH_TOKEN);
+            Setting token = repositoriesFactory.GetSettingRepository().GetSetting(SettingsEnum.PERSISTENT_REFRESH_TOKEN);
             return token != null && !string.IsNullOrEmpty(token.value);
         }
 
         private class TypeSwitch
         {
-            readonly Dictionary<Type, Action<object>> matches = new Dictionary<Type, Action<object>>();
+            readonly Dictionary<System.Type, Action<object>> matches = new Dictionary<System.Type, Action<object>>();
 
             public TypeSwitch Case<T>(Action<T> action)
             {

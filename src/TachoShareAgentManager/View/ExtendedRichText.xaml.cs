@@ -68,8 +68,8 @@ namespace TachoShareAgentManager.View
             // The Montserrat font is applied over the loaded RTF, replacing whatever fonts the
             // source specified.
             textRange.ApplyPropertyValue(TextElement.FontFamilyProperty, new FontFamily(new Uri("pack://application:,,,/Resources/"), @"./#Montserrat"));
-            // CustomFontWeight is applied as the font size value, not as the font weight.
-            textRange.ApplyPropertyValue(TextElement.FontSizeProperty, instance.CustomFontWeight);
+            // CustomFontWeight is applied as the font weight of the whole text.
+            textRange.ApplyPropertyValue(TextElement.FontWeightProperty, instance.CustomFontWeight);
         }
     }
 }

@@ -74,8 +74,8 @@ namespace TachoShareAgentManager.ViewModel
         {
             // User settings
             Setting settingUrl = this.settingRepository.GetSetting(SettingsEnum.url);
-            Setting settingAccount = this.settingRepository.GetSetting(SettingsEnum.account);
-            Setting settingUser = this.settingRepository.GetSetting(SettingsEnum.user);
+            Setting settingAccount = this.settingRepository.GetSetting(SettingsEnum.PERSISTENT_ACCOUNT_NAME);
+            Setting settingUser = this.settingRepository.GetSetting(SettingsEnum.PERSISTENT_USERNAME);
             Setting settingUserPassword = this.settingRepository.GetSetting(SettingsEnum.password);
 
             if (settingUrl != null)
@@ -110,7 +110,7 @@ namespace TachoShareAgentManager.ViewModel
             Setting settingFileTypeValue = this.settingRepository.GetSetting(SettingsEnum.file_type);
             Setting settingFolderBrowserDialogValue = this.settingRepository.GetSetting(SettingsEnum.shared_folder);
             Setting settingUnzipDriverFiles = this.settingRepository.GetSetting(SettingsEnum.unzip_driver_files);
-            Setting settingUserValue = this.settingRepository.GetSetting(SettingsEnum.user);
+            Setting settingUserValue = this.settingRepository.GetSetting(SettingsEnum.PERSISTENT_USERNAME);
             Setting settingVehiclesFoler = this.settingRepository.GetSetting(SettingsEnum.vehicles_and_drivers_in_the_same_folder);
             Setting settingTachoShareUSPassword = this.settingRepository.GetSetting(SettingsEnum.tachoshare_password);
             Setting settingFirstTimeAccess = this.settingRepository.GetSetting(SettingsEnum.first_access);

@@ -1,9 +1,7 @@
 using System;
 using System.Windows.Input;
 using System.Windows.Media;
-using TachoShareAgentManager.Infrastructure;
 using TachoShareAgentManager.Resources;
-using TachoShareAgentManager.ViewModel.OperationsViewModel;
 
 namespace TachoShareAgentManager.ViewModel
 {

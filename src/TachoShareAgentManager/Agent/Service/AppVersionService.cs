@@ -42,7 +42,7 @@ namespace TachoShareAgentManager.Agent.Service
         {
             try
             {
-                AppVersionInstallerRest rest = await tachoShareClient.GetVersionInstaller(versionId);
+                InstallerRest rest = await tachoShareClient.GetVersionInstaller(versionId);
 
                 return new Installer(rest.installer);
 

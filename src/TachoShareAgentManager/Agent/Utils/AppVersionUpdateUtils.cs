@@ -6,7 +6,7 @@ using NodaTime;
 using NodaTime.Text;
 using TachoShareAgent.Model;
 using TachoShareAgent.Utils;
-using TachoShareAgentManager.Agent.Model;
+using TachoShareAgentManager.AppForms;
 using TachoShareAgentManager.Localization;
 using TachoShareLibrary;
 using TachoShareLibrary.Model;

@@ -1,0 +1,9 @@
+namespace TachoShareLibrary.Repository
+{
+    public interface IRepositoriesFactory
+    {
+        ISettingRepository GetSettingRepository();
+        IVehicleRepository GetVehicleRepository();
+        IDriverRepository GetDriverRepository();
+    }
+}

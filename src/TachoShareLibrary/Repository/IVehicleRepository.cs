@@ -1,0 +1,7 @@
+namespace TachoShareLibrary.Repository
+{
+    public interface IVehicleRepository : IRepository<Vehicle>
+    {
+        Vehicle GetByVin(string vin);
+    }
+}
