@@ -7,11 +7,13 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using Common.Logging;
 using NodaTime;
 using TachoShareAgent;
 using TachoShareAgentManager;
 using TachoShareAgentManager.Agent.Utils;
+using TachoShareAgentManager.AppForms;
 using TachoShareAgentManager.ViewModel;
 using TachoShareLibrary;
 using TachoShareLibrary.Model;
@@ -161,24 +163,32 @@ namespace TachoShare.Tests
         }
 
         [Fact]
-        public void TheNextVersionIsOfferedUnlessIgnoredUntilItsRemindDateAndItsInstallerDownloads()
+        public void TheNextVersionIsOfferedAndOnceSkippedNotUntilItsRemindDateAndItsInstallerDownloads()
         {
             File.WriteAllText(Path.Combine(serverData, "versions.json"),
                 "[{\"versionId\": 5, \"major\": 1, \"minor\": 2, \"patch\": 0, \"updateMandatory\": false, \"installer\": \"setup.exe\"}]");
             File.WriteAllText(Path.Combine(serverData, "setup.exe"), "installer 1.2.0");
             var manager = StartManager();
+
+            // The user skips the update in the dialog.
+            Task.Run(() =>
+            {
+                UpdateForm form = null;
+                SpinWait.SpinUntil(() => (form = System.Windows.Forms.Application.OpenForms.OfType<UpdateForm>().FirstOrDefault()) != null && form.IsHandleCreated && form.Visible, 30000);
+                form.BeginInvoke(new Action(() => form.DialogResult = System.Windows.Forms.DialogResult.Cancel));
+            });
+            SynchronizationContext testContext = SynchronizationContext.Current;
+            manager.CheckForUpdates(false);
+            // The dialog left WinForms' context on this thread, which the agent's waits must not use.
+            SynchronizationContext.SetSynchronizationContext(testContext);
+            Assert.Equal("1.2.0", settings.GetSetting(SettingsEnum.autoupdateLastVersionIgnored).value);
+
             var agent = new TachoShareAgent.TachoShareAgent(new TachoShareManager.AgentStatusCallback(manager), new TestLogFactory());
-
-            Assert.Equal("1.2.0", agent.GetNextAppVersion("1.0.0", false).VersionNumberToString());
-            Assert.Null(agent.GetNextAppVersion("1.2.0", false));
-
-            ILog logger = LogManager.GetLogger<JobTests>();
-            new AppVersionUpdateUtils(logger, SystemClock.Instance).SetLastUpdateVersionIgnoredSetting("1.2.0");
-            new AppVersionUpdateUtils(logger, SystemClock.Instance).SetIgnoreUpdateUntilDateSetting();
             Assert.Null(agent.GetNextAppVersion("1.0.0", false));
-            Assert.NotNull(agent.GetNextAppVersion("1.0.0", true));
+            Assert.Equal("1.2.0", agent.GetNextAppVersion("1.0.0", true).VersionNumberToString());
+            Assert.Null(agent.GetNextAppVersion("1.2.0", true));
 
-            new AppVersionUpdateUtils(logger, new EightDaysAgoClock()).SetIgnoreUpdateUntilDateSetting();
+            new AppVersionUpdateUtils(LogManager.GetLogger<JobTests>(), new EightDaysAgoClock()).SetIgnoreUpdateUntilDateSetting();
             Assert.NotNull(agent.GetNextAppVersion("1.0.0", false));
             Assert.Equal("installer 1.2.0", System.Text.Encoding.ASCII.GetString(agent.StartInstallerDownload(5)));
         }
