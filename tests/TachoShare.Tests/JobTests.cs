@@ -88,6 +88,8 @@ namespace TachoShare.Tests
             }
             Assert.Equal(expected, FileRequests(before, "/vehicles/VIN1/files").Select(r => r.Substring(4)));
             Assert.Equal(Iso(last), factory.GetVehicleRepository().GetByVin("VIN1").lastActivityDate);
+            // The status screen reads the date of the last sync this way.
+            Assert.True(NodaTime.Text.LocalDateTimePattern.ExtendedIso.Parse(settings.GetSetting(SettingsEnum.LAST_ATTEMPTED_SYNCHRONIZATION_DATE).value).Success);
 
             AddVehicleFile("VIN1", today.PlusDays(-5));
             before = fixture.Server.Requests.Count;
