@@ -156,7 +156,7 @@ namespace TachoShare.Tests
         }
 
         /// <summary>
-        /// The service requests made since the given count, without the sign-in ones.
+        /// The requests made since the given count whose URL contains the given path.
         /// </summary>
         protected List<string> FileRequests(int since, string path)
         {
