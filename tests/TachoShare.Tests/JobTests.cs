@@ -1,11 +1,15 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Resources;
 using System.ServiceModel;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Common.Logging;
@@ -14,6 +18,7 @@ using TachoShareAgent;
 using TachoShareAgentManager;
 using TachoShareAgentManager.Agent.Utils;
 using TachoShareAgentManager.AppForms;
+using TachoShareAgentManager.Localization;
 using TachoShareAgentManager.ViewModel;
 using TachoShareLibrary;
 using TachoShareLibrary.Model;
@@ -234,6 +239,47 @@ namespace TachoShare.Tests
             int before = fixture.Server.Requests.Count;
             Sync(manager);
             Assert.StartsWith("GET /vehicles/VIN4/files?activityDate-from=" + Iso(DateUtils.TWO_YEARS_AGO_DATE) + "&", FileRequests(before, "/vehicles/VIN4/files")[0]);
+        }
+
+        [Fact]
+        public void EachLanguageOfTheLoginScreenHasItsOwnTextsAndTerms()
+        {
+            var managers = new[] { Strings.ResourceManager, TachoShareAgentManager.Resources.RichTextResources.ResourceManager };
+            CultureInfo uiCulture = Thread.CurrentThread.CurrentUICulture;
+            CultureInfo stringsCulture = Strings.Culture;
+            string english = Strings.login_button;
+            try
+            {
+                foreach (string code in new[] { "es-ES", "pt-PT", "fr-FR", "de-DE", "da-DK", "nl-NL", "sv-SE", "it-IT", "pl-PL", "cs-CZ" })
+                {
+                    // As ViewManager.SetCulture does.
+                    var culture = new CultureInfo(code);
+                    Thread.CurrentThread.CurrentUICulture = culture;
+                    Strings.Culture = culture;
+                    foreach (ResourceManager resources in managers)
+                    {
+                        ResourceSet own = resources.GetResourceSet(culture, true, false);
+                        Assert.True(own != null, code + " has no " + resources.BaseName);
+                        foreach (DictionaryEntry entry in resources.GetResourceSet(CultureInfo.InvariantCulture, true, false))
+                        {
+                            string text = own.GetString((string)entry.Key);
+                            Assert.True(text != null, code + " has no " + entry.Key);
+                            Assert.Equal(Placeholders((string)entry.Value), Placeholders(text));
+                        }
+                    }
+                    Assert.NotEqual(english, Strings.login_button);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = uiCulture;
+                Strings.Culture = stringsCulture;
+            }
+        }
+
+        private static IEnumerable<string> Placeholders(string text)
+        {
+            return Regex.Matches(text, @"\{\d+\}").Cast<Match>().Select(m => m.Value).OrderBy(p => p);
         }
 
         private class EightDaysAgoClock : IClock
