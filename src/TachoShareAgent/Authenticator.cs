@@ -140,7 +140,7 @@ namespace TachoShareAgent
                     if (error.ErrorCode == INVALID_GRANT_ERROR ||
                         error.ErrorCode == "invalid_client")
                     {
-                        if (error.ErrorDescription.Contains("credentials"))
+                        if (error.ErrorDescription != null && error.ErrorDescription.Contains("credentials"))
                         {
                             throw new InvalidUserCredentialsException();
                         }

@@ -15,12 +15,12 @@ namespace TachoShareAgent
 
         public static bool IsZipCompressedData(byte[] data)
         {
-            return BitConverter.ToInt32(data, 0) == ZIP_HEADER_BYTES;
+            return data.Length >= 4 && BitConverter.ToInt32(data, 0) == ZIP_HEADER_BYTES;
         }
 
         public static bool IsGZipCompressedData(byte[] data)
         {
-            return BitConverter.ToUInt16(data, 0) == GZIP_HEADER_BYTES;
+            return data.Length >= 2 && BitConverter.ToUInt16(data, 0) == GZIP_HEADER_BYTES;
         }
 
         public static bool IsCompressedData(byte[] data)

@@ -65,6 +65,7 @@ namespace TachoShareAgent
             this.restClient = restClient;
             this.repositoriesFactory = repositoriesFactory;
             this.agentCallback = agentCallback;
+            this.appVersionService = new AppVersionService(restClient);
 
             this.syncTimer = new Timer { Enabled = false };
             this.agentStatus = AgentStatus.Idle;
@@ -186,7 +187,8 @@ namespace TachoShareAgent
             await vehicleService.GetVehiclesData(this.cancelToken).ContinueWith(t => { AfterSync(t, "vehicles"); });
             await driverService.GetDriversData(this.cancelToken).ContinueWith(t => { AfterSync(t, "drivers"); });
             UpdateLastSyncDate();
-            ScheduleNewSync();
+            if (!this.cancelToken.IsCancellationRequested)
+                ScheduleNewSync();
             agentStatus = AgentStatus.Idle;
             NotifyStatus();
             this.syncSemaphore?.Release();
@@ -255,6 +257,7 @@ namespace TachoShareAgent
                                 this.syncSemaphore = null;
                                 NotifyError(AgentError.SERVER_UNAUTHORIZED);
                                 this.syncTimer.Stop();
+                                this.cancelToken?.Cancel();
                             }
                             else
                             {
@@ -320,14 +323,16 @@ namespace TachoShareAgent
         {
             ISettingRepository settingRepository = this.repositoriesFactory.GetSettingRepository();
             var fileFormatSettings = settingRepository.GetSetting(SettingsEnum.file_type);
-            bool vehicleSerialNumberEnabled = bool.Parse(settingRepository.GetSetting(SettingsEnum.unzip_driver_files).value);
-            bool driverNumber = bool.Parse(settingRepository.GetSetting(SettingsEnum.vehicles_and_drivers_in_the_same_folder).value);
+            var vehicleSerialNumberSettings = settingRepository.GetSetting(SettingsEnum.unzip_driver_files);
+            var driverNumberSettings = settingRepository.GetSetting(SettingsEnum.vehicles_and_drivers_in_the_same_folder);
             var exportPathSettings = settingRepository.GetSetting(SettingsEnum.shared_folder);
 
-            if (fileFormatSettings == null || exportPathSettings == null)
+            if (fileFormatSettings == null || exportPathSettings == null || vehicleSerialNumberSettings == null || driverNumberSettings == null)
             {
                 throw new InvalidSettingsException("The required settings were not defined in the database");
             }
+            bool vehicleSerialNumberEnabled = bool.Parse(vehicleSerialNumberSettings.value);
+            bool driverNumber = bool.Parse(driverNumberSettings.value);
 
             FileFormat exportFormat;
             try

@@ -29,9 +29,11 @@ namespace TachoShareAgent
 
         public async Task GetVehiclesData(CancellationTokenSource cancelToken)
         {
+            VehiclesList vehiclesList = null;
             try
             {
-                var restVehicles = (await tachoShareClient.GetVehicles()).items;
+                vehiclesList = await tachoShareClient.GetVehicles();
+                var restVehicles = vehiclesList.items;
 
 
                 foreach (VehicleRest restVehicle in restVehicles)
@@ -103,8 +105,9 @@ namespace TachoShareAgent
                     }
                 }
             }
-            catch (NullReferenceException)
+            catch (NullReferenceException) when (vehiclesList?.items == null)
             {
+                //no vehicles - skip sync
             }
         }
 

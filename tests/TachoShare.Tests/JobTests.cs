@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Resources;
 using System.ServiceModel;
 using System.Text.RegularExpressions;
@@ -155,14 +156,20 @@ namespace TachoShare.Tests
         }
 
         [Fact]
-        public void AFileTypeThatDoesNotParseIsASettingsErrorAndNoSyncStarts()
+        public void AFileTypeThatDoesNotParseOrAnUnstoredOptionIsASettingsErrorAndNoSyncStarts()
         {
-            SaveSettings(fileType: "ZIP");
+            settings.SetValue(SettingsEnum.shared_folder, downloads);
+            settings.SetValue(SettingsEnum.file_type, "DDD");
             var manager = StartManager();
             var errors = new List<TachoShareError>();
             manager.OnError += () => { lock (errors) errors.Add(manager.Error); };
 
             int before = fixture.Server.Requests.Count;
+            manager.StartSync();
+            Assert.True(SpinWait.SpinUntil(() => { lock (errors) return errors.Contains(TachoShareError.SettingsError); }, 30000));
+
+            SaveSettings(fileType: "ZIP");
+            lock (errors) errors.Clear();
             manager.StartSync();
             Assert.True(SpinWait.SpinUntil(() => { lock (errors) return errors.Contains(TachoShareError.SettingsError); }, 30000));
             Assert.Empty(FileRequests(before, "/vehicles"));
@@ -201,12 +208,25 @@ namespace TachoShare.Tests
         }
 
         [Fact]
-        public void LogoutRevokesTheRefreshTokenAtTheServer()
+        public void LogoutStopsTheRunningSyncWithNoNextOneAndRevokesTheRefreshTokenAtTheServer()
         {
+            AddVehicleFile("VIN5", DateUtils.TWO_YEARS_AGO_DATE);
+            AddVehicleFile("VIN5", today.PlusDays(-1));
+            AddDriverFile("0x0D", "CARD5", today.PlusDays(-1));
+            SaveSettings();
             var manager = StartManager();
             string refreshToken = settings.GetEncryptedSetting(SettingsEnum.PERSISTENT_REFRESH_TOKEN).value;
 
+            int before = fixture.Server.Requests.Count;
+            manager.StartSync();
+            Assert.True(SpinWait.SpinUntil(() => FileRequests(before, "/vehicles/VIN5/files").Count > 0, 30000));
             manager.StopSync();
+            // The agent's timer of the hourly sync.
+            object agent = typeof(TachoShareManager).GetField("agent", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+            var syncTimer = (System.Timers.Timer)agent.GetType().GetField("syncTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(agent);
+            Assert.Empty(FileRequests(before, "/drivers"));
+            Assert.False(syncTimer.Enabled, "a stopped sync scheduled the next one");
+
             manager.RevokeRefreshToken();
             using (var client = new HttpClient())
             {

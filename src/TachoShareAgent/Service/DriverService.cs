@@ -38,9 +38,10 @@ namespace TachoShareAgent.Service
                 return;
             }
 
+            DriversList driverList = null;
             try
             {
-                DriversList driverList = await tachoShareClient.GetDrivers();
+                driverList = await tachoShareClient.GetDrivers();
 
                 foreach (DriverRest restDriver in driverList.items)
                 {
@@ -121,7 +122,7 @@ namespace TachoShareAgent.Service
                     }
                 }
             }
-            catch (NullReferenceException)
+            catch (NullReferenceException) when (driverList?.items == null)
             {
                 //no drivers - skip sync
             }

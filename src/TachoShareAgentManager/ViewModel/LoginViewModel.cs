@@ -270,6 +270,13 @@ namespace TachoShareAgentManager.ViewModel
 							}
 							return false;
 						}
+						catch (System.ServiceModel.CommunicationException)
+						{
+							// The agent's own endpoint could not be reached.
+							ShowError = true;
+							ErrorMessage = Localization.Strings.login_service_is_unavailable;
+							return false;
+						}
 					});
 			// Continues on the context current when Login was called, so it must be called from
 			// the UI thread; the event and cursor reset run there on both outcomes.

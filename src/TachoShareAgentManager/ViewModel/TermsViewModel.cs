@@ -23,7 +23,7 @@ namespace TachoShareAgentManager.ViewModel
 
         /// <summary>
         /// Reloads the text from resources, for example after a language change; the setter raises
-        /// no change notice, so bound views update only on rebind.
+        /// the change notice, so bound views show the new text.
         /// </summary>
         public void Refresh()
         {
@@ -32,7 +32,7 @@ namespace TachoShareAgentManager.ViewModel
         public string TermsAndConditions
         {
             get { return this.termsAndConditions; }
-            set { this.termsAndConditions = value; }
+            set { this.termsAndConditions = value; OnPropertyChanged("TermsAndConditions"); }
         }
 
         public event EventHandler TermsClose;

@@ -34,7 +34,7 @@ namespace System.Net.Mime
 			public static async Task<T> ParseJsonResponse<T>(HttpResponseMessage response,
 				JsonSerializerSettings settings)
 			{
-				string mediaType = response.Content.Headers.ContentType.MediaType;
+				string mediaType = response.Content.Headers.ContentType?.MediaType;
 				if (!MediaTypeNamesExtra.ApplicationExtra.Json.Equals(mediaType))
 					throw new UnexpectedResponseMediaTypeException(Json, mediaType);
 

@@ -54,32 +54,34 @@ namespace TachoShareAgentManager.Agent.Utils
 
             try
             {
-                FolderBrowserDialog folderBrowserDlg = new FolderBrowserDialog { Description = Strings.settings_browser_folder_popup_message, ShowNewFolderButton = true };
-                var result = folderBrowserDlg.ShowDialog();
-
-                switch (result)
+                using (FolderBrowserDialog folderBrowserDlg = new FolderBrowserDialog { Description = Strings.settings_browser_folder_popup_message, ShowNewFolderButton = true })
                 {
-                    case DialogResult.OK:
-                        string storePathExeName = folderBrowserDlg.SelectedPath + "\\TachoShare_" + nextAppVersionNumber + ".exe";
-                        logger.Info("Destination path selected: " + storePathExeName);
+                    var result = folderBrowserDlg.ShowDialog();
 
-                        StoreTachoShareInstallerInPath(storePathExeName, nextAppVersionInstaller);
-                        ShowUpdateResultDialog(Strings.autoupdate_result_ok_header, string.Format(Strings.autoupdate_result_ok_message, nextAppVersionNumber));
-                        logger.Info("Opening the installer of the new version");
-                        Process.Start(storePathExeName);
+                    switch (result)
+                    {
+                        case DialogResult.OK:
+                            string storePathExeName = folderBrowserDlg.SelectedPath + "\\TachoShare_" + nextAppVersionNumber + ".exe";
+                            logger.Info("Destination path selected: " + storePathExeName);
 
-                        //If TachoShare keeps open when a new version is downloaded, its file could be replaced causing conflicts
-                        logger.Info("Closing application");
-                        throw new CloseTachoshareException("Avoid conflicts when installing the new version");
+                            StoreTachoShareInstallerInPath(storePathExeName, nextAppVersionInstaller);
+                            ShowUpdateResultDialog(Strings.autoupdate_result_ok_header, string.Format(Strings.autoupdate_result_ok_message, nextAppVersionNumber));
+                            logger.Info("Opening the installer of the new version");
+                            Process.Start(storePathExeName);
 
-                    case DialogResult.Cancel:
-                        logger.Warn("Destination folder not selected and process aborted");
-                        ShowUpdateResultDialog(Strings.autoupdate_result_cancel_header, Strings.autoupdate_result_cancel_message + " " + ((nextAppVersion.updateMandatory) ? Strings.autoupdate_result_cancel_message_mandatory : Strings.autoupdate_popup_optional_text));
+                            //If TachoShare keeps open when a new version is downloaded, its file could be replaced causing conflicts
+                            logger.Info("Closing application");
+                            throw new CloseTachoshareException("Avoid conflicts when installing the new version");
 
-                        if (nextAppVersion.updateMandatory)
-                            throw new CloseTachoshareException("Process aborted by the user or due to an error");
+                        case DialogResult.Cancel:
+                            logger.Warn("Destination folder not selected and process aborted");
+                            ShowUpdateResultDialog(Strings.autoupdate_result_cancel_header, Strings.autoupdate_result_cancel_message + " " + ((nextAppVersion.updateMandatory) ? Strings.autoupdate_result_cancel_message_mandatory : Strings.autoupdate_popup_optional_text));
 
-                        break;
+                            if (nextAppVersion.updateMandatory)
+                                throw new CloseTachoshareException("Process aborted by the user or due to an error");
+
+                            break;
+                    }
                 }
 
             }
@@ -120,8 +122,10 @@ namespace TachoShareAgentManager.Agent.Utils
 
         public void ShowUpdateResultDialog(string header, string text)
         {
-            var errorForm = new UpdateAnswerForm(DistanceHeaderFromTheIcon(header), text) { StartPosition = FormStartPosition.CenterScreen };
-            errorForm.DialogResult = errorForm.ShowDialog();
+            using (var errorForm = new UpdateAnswerForm(DistanceHeaderFromTheIcon(header), text) { StartPosition = FormStartPosition.CenterScreen })
+            {
+                errorForm.DialogResult = errorForm.ShowDialog();
+            }
         }
 
 
