@@ -323,16 +323,16 @@ namespace TachoShareAgent
         {
             ISettingRepository settingRepository = this.repositoriesFactory.GetSettingRepository();
             var fileFormatSettings = settingRepository.GetSetting(SettingsEnum.file_type);
-            var vehicleSerialNumberSettings = settingRepository.GetSetting(SettingsEnum.unzip_driver_files);
-            var driverNumberSettings = settingRepository.GetSetting(SettingsEnum.vehicles_and_drivers_in_the_same_folder);
+            var unzipDriverFilesSettings = settingRepository.GetSetting(SettingsEnum.unzip_driver_files);
+            var sameFolderSettings = settingRepository.GetSetting(SettingsEnum.vehicles_and_drivers_in_the_same_folder);
             var exportPathSettings = settingRepository.GetSetting(SettingsEnum.shared_folder);
 
-            if (fileFormatSettings == null || exportPathSettings == null || vehicleSerialNumberSettings == null || driverNumberSettings == null)
+            if (fileFormatSettings == null || exportPathSettings == null || unzipDriverFilesSettings == null || sameFolderSettings == null)
             {
                 throw new InvalidSettingsException("The required settings were not defined in the database");
             }
-            bool vehicleSerialNumberEnabled = bool.Parse(vehicleSerialNumberSettings.value);
-            bool driverNumber = bool.Parse(driverNumberSettings.value);
+            bool unzipDriverFiles = bool.Parse(unzipDriverFilesSettings.value);
+            bool storeFilesInOneFolder = bool.Parse(sameFolderSettings.value);
 
             FileFormat exportFormat;
             try
@@ -344,7 +344,7 @@ namespace TachoShareAgent
                 settingRepository.Delete(fileFormatSettings);
                 throw new InvalidSettingsException(string.Format("Could not parse the value of {0} as FileFormat", fileFormatSettings.value));
             }
-            return new FileService(restClient, exportFormat, exportPathSettings.value, vehicleSerialNumberEnabled, driverNumber, loggerFactory);
+            return new FileService(restClient, exportFormat, exportPathSettings.value, unzipDriverFiles, storeFilesInOneFolder, loggerFactory);
         }
 
         private void UpdateLastSyncDate()

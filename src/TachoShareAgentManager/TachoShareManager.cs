@@ -270,9 +270,9 @@ namespace TachoShareAgentManager
                 agentManager.AgentStatusChange(status);
             }
 
-            public void NotifyError(AgentError status)
+            public void NotifyError(AgentError error)
             {
-                agentManager.SetError(status);
+                agentManager.SetError(error);
             }
         }
 
