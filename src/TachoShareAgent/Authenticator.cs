@@ -172,7 +172,7 @@ namespace TachoShareAgent
             return response;
         }
 
-        private async Task<bool> boolIsInvalidToken(HttpResponseMessage response )
+        private async Task<bool> IsInvalidToken(HttpResponseMessage response )
         {
             String readAsString = await response.Content.ReadAsStringAsync();
             String headerAsString = response.Headers.ToString();

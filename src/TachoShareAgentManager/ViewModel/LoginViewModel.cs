@@ -260,7 +260,7 @@ namespace TachoShareAgentManager.ViewModel
 							{
 								ErrorMessage = Localization.Strings.login_invalid_credentials;
 							}
-							else if (isServerAvailable(cause))
+							else if (isServerUnavailable(cause))
 							{
 								ErrorMessage = Localization.Strings.login_service_is_unavailable;
 							}
@@ -293,7 +293,7 @@ namespace TachoShareAgentManager.ViewModel
 		}
 
 
-		private static bool isServerAvailable(Exception cause)
+		private static bool isServerUnavailable(Exception cause)
 		{
 			return (cause is System.Net.WebException) || (cause is System.Net.Sockets.SocketException) || (cause is ServerResponseException);
 		}

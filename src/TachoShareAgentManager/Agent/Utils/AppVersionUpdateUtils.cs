@@ -122,9 +122,9 @@ namespace TachoShareAgentManager.Agent.Utils
 
         public void ShowUpdateResultDialog(string header, string text)
         {
-            using (var errorForm = new UpdateAnswerForm(DistanceHeaderFromTheIcon(header), text) { StartPosition = FormStartPosition.CenterScreen })
+            using (var resultForm = new UpdateAnswerForm(DistanceHeaderFromTheIcon(header), text) { StartPosition = FormStartPosition.CenterScreen })
             {
-                errorForm.DialogResult = errorForm.ShowDialog();
+                resultForm.DialogResult = resultForm.ShowDialog();
             }
         }
 
