@@ -185,10 +185,10 @@ namespace TachoShareAgentManager
 
         private void RevokeRefreshToken()
         {
-            Setting lastDriver = repositoriesFactory.GetSettingRepository().GetSetting(SettingsEnum.DEVELOPMENT_SWITCH);
+            Setting developmentSwitch = repositoriesFactory.GetSettingRepository().GetSetting(SettingsEnum.DEVELOPMENT_SWITCH);
             // The refresh token is revoked only when the development switch setting exists and is
             // not "True". If the setting is missing, nothing is revoked on exit.
-            if (lastDriver != null && !lastDriver.value.Equals("True")) {
+            if (developmentSwitch != null && !developmentSwitch.value.Equals("True")) {
                 tachoshareManager.RevokeRefreshToken();
             }
         }
@@ -319,7 +319,7 @@ namespace TachoShareAgentManager
             // Views are dispatched on the sender's exact runtime type. A sender whose type is not
             // registered makes Switch throw KeyNotFoundException.
             new TypeSwitch()
-                .Case((LoginViewModel x) => CloseLogingView())
+                .Case((LoginViewModel x) => CloseLoginView())
                 .Case((SettingsViewModel x) => HideSettingsView())
                 .Case((AboutViewModel x) => CloseAboutView())
                 .Case((TermsViewModel x) => CloseTermsView())
@@ -373,7 +373,7 @@ namespace TachoShareAgentManager
         private void ChangeLanguage(object sender, EventArgs args)
         {
             currentLanguageCode = ((OnChangeLanguageEventArgs)args).LanguageCode;
-            repositoriesFactory.GetSettingRepository().SetValue(SettingsEnum.LANGUAGE_CODE, ((OnChangeLanguageEventArgs)args).LanguageCode);
+            repositoriesFactory.GetSettingRepository().SetValue(SettingsEnum.LANGUAGE_CODE, currentLanguageCode);
             // Only a change made from the login view rebuilds the views. A change from any other
             // sender is only saved.
             if (typeof(LoginViewModel) == sender.GetType())
@@ -393,9 +393,9 @@ namespace TachoShareAgentManager
 
         private void ShowLoginView()
         {
-            ISettingRepository settingRepositoriy = repositoriesFactory.GetSettingRepository();
-            Setting wfAccountEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.PERSISTENT_ACCOUNT_NAME);
-            Setting wfUserEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.PERSISTENT_USERNAME);
+            ISettingRepository settingRepository = repositoriesFactory.GetSettingRepository();
+            Setting wfAccountEncrypt = settingRepository.GetEncryptedSetting(SettingsEnum.PERSISTENT_ACCOUNT_NAME);
+            Setting wfUserEncrypt = settingRepository.GetEncryptedSetting(SettingsEnum.PERSISTENT_USERNAME);
             // Stored encrypted values override the current fields, and the fields are kept when
             // nothing is stored. Because of this, a reset that clears them still shows blanks.
             loginViewModel.wfAccount = wfAccountEncrypt != null ? wfAccountEncrypt.value : loginViewModel.wfAccount;
@@ -425,7 +425,7 @@ namespace TachoShareAgentManager
             loginView.password.Password = loginViewModel.wfPassword;
         }
 
-        private void CloseLogingView()
+        private void CloseLoginView()
         {
             loginView?.Close();
         }
@@ -449,7 +449,7 @@ namespace TachoShareAgentManager
 
         private void RefreshLoginView()
         {
-            CloseLogingView();
+            CloseLoginView();
             ShowLoginView();
         }
 
@@ -552,8 +552,7 @@ namespace TachoShareAgentManager
 
         private AboutView buildAboutView()
         {
-            AboutView view = new AboutView();
-            return view;
+            return new AboutView();
         }
 
         private void showAboutItem_Click(Object sender, EventArgs e)
@@ -706,8 +705,8 @@ namespace TachoShareAgentManager
         }
 
         private void ResetSyncStatus() {            
-            ((IRepository<Vehicle>)repositoriesFactory.GetVehicleRepository()).DeleteAll();
-            ((IRepository<Driver>)repositoriesFactory.GetDriverRepository()).DeleteAll();
+            repositoriesFactory.GetVehicleRepository().DeleteAll();
+            repositoriesFactory.GetDriverRepository().DeleteAll();
         }
 
         private void RefreshSyncDate()
@@ -722,9 +721,9 @@ namespace TachoShareAgentManager
         {
             tachoshareManager.agentStatus = TachoShareStatus.Ready;
 
-            ISettingRepository settingRepositoriy = repositoriesFactory.GetSettingRepository();
-            Setting wfAccountEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.PERSISTENT_ACCOUNT_NAME);
-            Setting wfUserEncrypt = settingRepositoriy.GetEncryptedSetting(SettingsEnum.PERSISTENT_USERNAME);
+            ISettingRepository settingRepository = repositoriesFactory.GetSettingRepository();
+            Setting wfAccountEncrypt = settingRepository.GetEncryptedSetting(SettingsEnum.PERSISTENT_ACCOUNT_NAME);
+            Setting wfUserEncrypt = settingRepository.GetEncryptedSetting(SettingsEnum.PERSISTENT_USERNAME);
 
             // Stored credentials are preferred. When either value is missing, both come from the
             // login form fields instead.

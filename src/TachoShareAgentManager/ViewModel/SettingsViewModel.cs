@@ -111,8 +111,8 @@ namespace TachoShareAgentManager.ViewModel
             Setting settingFolderBrowserDialogValue = this.settingRepository.GetSetting(SettingsEnum.shared_folder);
             Setting settingUnzipDriverFiles = this.settingRepository.GetSetting(SettingsEnum.unzip_driver_files);
             Setting settingUserValue = this.settingRepository.GetSetting(SettingsEnum.PERSISTENT_USERNAME);
-            Setting settingVehiclesFoler = this.settingRepository.GetSetting(SettingsEnum.vehicles_and_drivers_in_the_same_folder);
-            Setting settingTachoShareUSPassword = this.settingRepository.GetSetting(SettingsEnum.tachoshare_password);
+            Setting settingVehiclesAndDriversInSameFolder = this.settingRepository.GetSetting(SettingsEnum.vehicles_and_drivers_in_the_same_folder);
+            Setting settingTachoSharePassword = this.settingRepository.GetSetting(SettingsEnum.tachoshare_password);
             Setting settingFirstTimeAccess = this.settingRepository.GetSetting(SettingsEnum.first_access);
             if (settingBrowserVersionValue != null)
             {
@@ -144,14 +144,14 @@ namespace TachoShareAgentManager.ViewModel
                 this.settingRepository.Delete(settingUserValue);
             }
 
-            if (settingVehiclesFoler != null)
+            if (settingVehiclesAndDriversInSameFolder != null)
             {
-                this.settingRepository.Delete(settingVehiclesFoler);
+                this.settingRepository.Delete(settingVehiclesAndDriversInSameFolder);
             }
 
-            if (settingTachoShareUSPassword != null)
+            if (settingTachoSharePassword != null)
             {
-                this.settingRepository.Delete(settingTachoShareUSPassword);
+                this.settingRepository.Delete(settingTachoSharePassword);
             }
 
             if (settingFirstTimeAccess != null)
@@ -285,13 +285,13 @@ namespace TachoShareAgentManager.ViewModel
         {
             get
             {
-                Object runningAtStartMethod = this.startUpRegistryKey?.GetValue(Application.ProductName);
+                Object runAtStartupValue = this.startUpRegistryKey?.GetValue(Application.ProductName);
 
                 Boolean runningAtStart = false;
                 // Is running at start 
-                if (runningAtStartMethod is String)
+                if (runAtStartupValue is String)
                 {
-                    runningAtStart = ((String)runningAtStartMethod).Equals(Application.ExecutablePath);
+                    runningAtStart = ((String)runAtStartupValue).Equals(Application.ExecutablePath);
                 }
 
                 return runningAtStart;
@@ -314,7 +314,7 @@ namespace TachoShareAgentManager.ViewModel
         /// Reading writes a false default into storage the first time, so the getter has a side
         /// effect.
         /// </summary>
-        public bool VehichlesAndDriversInSameFolder
+        public bool VehiclesAndDriversInSameFolder
         {
             get
             {
