@@ -31,7 +31,6 @@ namespace TachoShareAgent
 
         public static byte[] DeCompressGzipData(byte[] compressedData)
         {
-            Console.WriteLine("Test");
             using (var originalStream = new MemoryStream(compressedData))
             {
                 using (var decompressionStream = new GZipStream(originalStream, CompressionMode.Decompress))
@@ -47,7 +46,7 @@ namespace TachoShareAgent
 
         public static List<byte[]> DeCompressZipData(byte[] compressedData)
         {
-            List<byte[]> unziped = new List<byte[]>();
+            List<byte[]> unzipped = new List<byte[]>();
             using (var compressedStream = new MemoryStream(compressedData))
             {
                 using (var zipStream = new ZipArchive(compressedStream))
@@ -59,18 +58,18 @@ namespace TachoShareAgent
                             using (var unzippedMs = new MemoryStream())
                             {
                                 fileStream.CopyTo(unzippedMs);
-                                unziped.Add(unzippedMs.ToArray());
+                                unzipped.Add(unzippedMs.ToArray());
                             }
                         }
                     }
                 }
             }
-            return unziped;
+            return unzipped;
         }
 
         public static List<ExportableTachoFile> DeCompressZipDataAsTachoFiles(byte[] compressedData)
         {
-            List<ExportableTachoFile> unziped = new List<ExportableTachoFile>();
+            List<ExportableTachoFile> unzipped = new List<ExportableTachoFile>();
             using (var compressedStream = new MemoryStream(compressedData))
             {
                 using (var zipStream = new ZipArchive(compressedStream))
@@ -85,13 +84,13 @@ namespace TachoShareAgent
                                 ExportableTachoFile file = new ExportableTachoFile();
                                 file.name = entry.Name;
                                 file.data = unzippedMs.ToArray();
-                                unziped.Add(file);
+                                unzipped.Add(file);
                             }
                         }
                     }
                 }
             }
-            return unziped;
+            return unzipped;
         }
 
     }

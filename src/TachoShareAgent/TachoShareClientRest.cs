@@ -95,7 +95,7 @@ namespace TachoShareAgent
         public async Task<InstallerRest> GetVersionInstaller(long versionId)
         {
             this.logger.Info("Checking installer for version id : " + versionId.ToString());
-            InstallerRest receivedInstaller = await this.GetInstaller<InstallerRest>(AddPath(ConnectionSettings.GetTachoShare(), VERSION_PATH + "/" +  versionId.ToString() + INSTALLER_PATH));
+            InstallerRest receivedInstaller = await this.GetInstaller(AddPath(ConnectionSettings.GetTachoShare(), VERSION_PATH + "/" +  versionId.ToString() + INSTALLER_PATH));
             if (receivedInstaller != null)
             {
                 this.logger.Info("Installer of version with id " + versionId.ToString() + " retrieved");
@@ -151,7 +151,7 @@ namespace TachoShareAgent
             }
         }
 
-        private async Task<InstallerRest> GetInstaller<T>(Uri endpoint)
+        private async Task<InstallerRest> GetInstaller(Uri endpoint)
         {
             Func<HttpRequestMessage> requestBuilder = () =>
             {
@@ -208,11 +208,10 @@ namespace TachoShareAgent
             {
                 case HttpStatusCode.OK:
 
-                    var result = new ExportableTachoFile {
+                    return new ExportableTachoFile {
                         name = response.Content.Headers.ContentDisposition.FileName.Trim('"'),
                         data = await response.Content.ReadAsByteArrayAsync()
                     };
-                    return result;
                 
                 case HttpStatusCode.NoContent:
                     return null;

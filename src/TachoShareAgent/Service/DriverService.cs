@@ -69,9 +69,8 @@ namespace TachoShareAgent.Service
 
                     if (!isCompletedDownload)
                     {
-                        var lastDriverDownloadDatePlusOneDay = restDriver.lastDownloadDate.Value.PlusDays(1);
                         var downloadDate = newDriver ? DateUtils.TWO_YEARS_AGO_DATE : driver.PlusOneDay();
-                        var to = lastDriverDownloadDatePlusOneDay;
+                        var to = restDriver.lastDownloadDate.Value.PlusDays(1);
 
                         while (!isCompletedDownload)
                         {
