@@ -26,7 +26,7 @@ namespace TachoShareAgentManager
     
     /**
         Manage interactions between user and windows of application. This also manage windows itselfs. Update view values
-        with logical operations performed on {@link TachoShareAgent.ITachoShareAgent} and send user's input to {@link TachoShareAgent.ITachoShareAgent}
+        with logical operations performed on {@link ITachoShareManager} and send user's input to {@link ITachoShareManager}
     **/
     public class ViewManager
     {
@@ -211,7 +211,7 @@ namespace TachoShareAgentManager
         }
 
         /**
-            React on error status of {@link TachoShareAgent.ITachoShareAgent}.
+            React on error status of {@link ITachoShareManager}.
         **/
         public void OnError()
         {
@@ -254,7 +254,7 @@ namespace TachoShareAgentManager
         }
        
         /**
-            React on status of {@link TachoShareAgent.ITachoShareAgent}.
+            React on status of {@link ITachoShareManager}.
             Update notify icon text and refresh last sync date if applicable
         **/
         public void OnStatusChange()
